@@ -29,6 +29,10 @@ namespace CrashCart
         /// A single budget shared by all checks in one snapshot, not a per-check limit.
         /// </summary>
         private const int MaxObservations = 20000;
+        /// <summary>
+        /// The invariant culture, for stamps and numbers that must not follow this PC's settings.
+        /// </summary>
+        internal static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         internal static Assessment Assess(Snapshot snapshot)
         {
