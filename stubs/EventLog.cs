@@ -55,12 +55,12 @@ namespace System.Diagnostics.Eventing.Reader
 
     internal class EventLogRecord : EventRecord
     {
-        readonly XmlDocument xml;
+        internal readonly XmlDocument Xml;
         readonly int id;
         readonly long? recordId;
         readonly DateTime? created;
         internal EventLogRecord(XmlDocument xml, int id, long? recordId, DateTime? created)
-        { this.xml = xml; this.id = id; this.recordId = recordId; this.created = created; }
+        { Xml = xml; this.id = id; this.recordId = recordId; this.created = created; }
         internal override int Id { get { return id; } }
         internal override long? RecordId { get { return recordId; } }
         /// <summary>
@@ -69,7 +69,7 @@ namespace System.Diagnostics.Eventing.Reader
         internal override DateTime? TimeCreated { get { return created; } }
         internal IList<object> GetPropertyValues(EventLogPropertySelector selector)
         {
-            return selector.Paths.Select(path => { XmlNode node = xml.SelectSingleNode(path); return node == null ? null : (object)node.InnerText; }).ToList();
+            return selector.Paths.Select(path => { XmlNode node = Xml.SelectSingleNode(path); return node == null ? null : (object)node.InnerText; }).ToList();
         }
     }
 
@@ -88,7 +88,7 @@ namespace System.Diagnostics.Eventing.Reader
             try
             {
                 XPathExpression filter = XPathExpression.Compile(NumericTimes(query.Query));
-                IEnumerable<EventLogRecord> found = Load(file).Where(r => r.Matches(filter)).Select(r => r.Record).OrderBy(r => r.RecordId);
+                IEnumerable<EventLogRecord> found = Load(file).Where(r => r.Xml.CreateNavigator().SelectSingleNode(filter) != null).OrderBy(r => r.RecordId);
                 records = new Queue<EventLogRecord>(query.ReverseDirection ? found.Reverse() : found);
             }
             catch (XmlException error) { throw new EventLogException("The event log " + query.Path + " could not be read.", error); }
@@ -99,21 +99,14 @@ namespace System.Diagnostics.Eventing.Reader
 
         public void Dispose() { }
 
-        sealed class Loaded
-        {
-            internal XmlDocument Xml;
-            internal EventLogRecord Record;
-            internal bool Matches(XPathExpression filter) { return Xml.CreateNavigator().SelectSingleNode(filter) != null; }
-        }
-
-        static IEnumerable<Loaded> Load(string file)
+        static IEnumerable<EventLogRecord> Load(string file)
         {
             var source = new XmlDocument { XmlResolver = null };
             using (XmlReader reader = XmlReader.Create(file, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 source.Load(reader);
             XmlElement root = source.DocumentElement;
             IEnumerable<XmlElement> events = root.LocalName == "Event" ? new[] { root } : root.ChildNodes.OfType<XmlElement>();
-            var loaded = new List<Loaded>();
+            var loaded = new List<EventLogRecord>();
             foreach (XmlElement item in events.Where(e => e.LocalName == "Event" && e.NamespaceURI == EventNamespace))
             {
                 var xml = new XmlDocument();
@@ -126,7 +119,7 @@ namespace System.Diagnostics.Eventing.Reader
                 if (dated) created.SetAttribute("SystemTime", Ticks(time));
                 int.TryParse(Text(xml, "Event/System/EventID"), NumberStyles.None, CultureInfo.InvariantCulture, out id);
                 bool numbered = long.TryParse(Text(xml, "Event/System/EventRecordID"), NumberStyles.None, CultureInfo.InvariantCulture, out number);
-                loaded.Add(new Loaded { Xml = xml, Record = new EventLogRecord(xml, id, numbered ? number : (long?)null, dated ? time.UtcDateTime.ToLocalTime() : (DateTime?)null) });
+                loaded.Add(new EventLogRecord(xml, id, numbered ? number : (long?)null, dated ? time.UtcDateTime.ToLocalTime() : (DateTime?)null));
             }
             return loaded;
         }

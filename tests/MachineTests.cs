@@ -21,13 +21,12 @@ namespace CrashCart.Tests
         static string Property(string name, string type, object value) { return "<Property Name='" + name + "' Type='" + type + "'>" + value + "</Property>"; }
 
         /// <summary>
-        /// Writes the WMI data file that the stand-in answers from, one Class element per entry.
+        /// Writes the WMI data file that the stand-in answers from, with the classes of each namespace.
         /// </summary>
-        void Wmi(params string[] classes)
+        void Wmi(string cimv2, string wmi = "", string storage = "")
         {
-            File.WriteAllText(file, "<Wmi><Namespace Name='root\\cimv2'>" + string.Concat(classes.Where(c => !c.Contains("'BatteryStaticData'") && !c.Contains("'BatteryFull") && !c.Contains("MSFT_")))
-                + "</Namespace><Namespace Name='root\\wmi'>" + string.Concat(classes.Where(c => c.Contains("'BatteryStaticData'") || c.Contains("'BatteryFull")))
-                + "</Namespace><Namespace Name='root\\Microsoft\\Windows\\Storage'>" + string.Concat(classes.Where(c => c.Contains("MSFT_"))) + "</Namespace></Wmi>");
+            File.WriteAllText(file, "<Wmi><Namespace Name='root\\cimv2'>" + cimv2 + "</Namespace><Namespace Name='root\\wmi'>" + wmi
+                + "</Namespace><Namespace Name='root\\Microsoft\\Windows\\Storage'>" + storage + "</Namespace></Wmi>");
             Environment.SetEnvironmentVariable("CRASHCART_WMI_FILE", file);
         }
 
@@ -40,8 +39,8 @@ namespace CrashCart.Tests
         [Fact]
         public void ReadThisPcShowsEveryReading()
         {
-            Wmi(System, Processors, Modules, Class("Win32_Battery", Instance(Property("DesignCapacity", "uint32", 50000), Property("FullChargeCapacity", "uint32", 42000))),
-                Class("MSFT_PhysicalDisk", Instance(Property("HealthStatus", "uint16", 0)), Instance(Property("HealthStatus", "uint16", 0))));
+            Wmi(System + Processors + Modules + Class("Win32_Battery", Instance(Property("DesignCapacity", "uint32", 50000), Property("FullChargeCapacity", "uint32", 42000))),
+                storage: Class("MSFT_PhysicalDisk", Instance(Property("HealthStatus", "uint16", 0)), Instance(Property("HealthStatus", "uint16", 0))));
             using (var form = new Form())
             using (var machine = new TechnicianMachine())
             {
@@ -63,16 +62,17 @@ namespace CrashCart.Tests
         {
             string design = Class("BatteryStaticData", Instance(Property("Active", "boolean", "true"), Property("Tag", "uint32", 1), Property("Capabilities", "uint32", 0x80000000u), Property("DesignedCapacity", "uint32", 50000)));
             string battery = Class("Win32_Battery", Instance(Property("DesignCapacity", "uint32", 50000), Property("FullChargeCapacity", "uint32", 0)));
-            Wmi(System, Processors, Modules, battery, design, Class("BatteryFullChargedCapacity", Instance(Property("Active", "boolean", "true"), Property("Tag", "uint32", 1), Property("FullChargedCapacity", "uint32", 49800))));
+            string hardware = System + Processors + Modules + battery;
+            Wmi(hardware, design + Class("BatteryFullChargedCapacity", Instance(Property("Active", "boolean", "true"), Property("Tag", "uint32", 1), Property("FullChargedCapacity", "uint32", 49800))));
             DeviceFacts facts = DeviceFacts.Read(CancellationToken.None);
             Assert.Null(facts.CapacityPercent);
             Assert.Contains("over 99%", facts.BatteryDetail);
             Assert.Equal("Windows WMI • Win32_Battery, BatteryStaticData and BatteryFullChargedCapacity", facts.BatterySource);
 
-            Wmi(System, Processors, Modules, battery, design, Class("BatteryFullChargedCapacity", Instance(Property("Active", "boolean", "true"), Property("Tag", "uint32", 2), Property("FullChargedCapacity", "uint32", 42000))));
+            Wmi(hardware, design + Class("BatteryFullChargedCapacity", Instance(Property("Active", "boolean", "true"), Property("Tag", "uint32", 2), Property("FullChargedCapacity", "uint32", 42000))));
             Assert.StartsWith("The two readings could not be matched", DeviceFacts.Read(CancellationToken.None).BatteryDetail);
 
-            Wmi(System, Processors, Modules, battery, design);
+            Wmi(hardware, design);
             Assert.Equal("Windows data unavailable. The full-charge estimate could not be checked.", DeviceFacts.Read(CancellationToken.None).BatteryDetail);
         }
 
@@ -116,7 +116,7 @@ namespace CrashCart.Tests
         [Fact]
         public void DriveStatusCountsHealthAndReportsGaps()
         {
-            Wmi(Class("MSFT_PhysicalDisk", Instance(Property("HealthStatus", "uint16", 0)), Instance(Property("HealthStatus", "uint16", 2)), Instance()));
+            Wmi("", storage: Class("MSFT_PhysicalDisk", Instance(Property("HealthStatus", "uint16", 0)), Instance(Property("HealthStatus", "uint16", 2)), Instance()));
             DriveStatusResult flagged = DriveStatus.Read();
             Assert.Equal("Windows flagged a drive as unhealthy", flagged.Heading);
             Assert.StartsWith("3 physical drives reported. 1 healthy, 1 unhealthy, 1 unknown. ", flagged.Detail);
