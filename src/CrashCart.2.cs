@@ -132,12 +132,13 @@ namespace CrashCart
             {
                 foreach (RestartReview.Row row in restarts.Rows)
                 {
-                    // Only event IDs 41 and 1001 are merged, as KernelPower and BugCheck records;
-                    // any other ID is skipped.
+                    // Event IDs 41 and 1001 can repeat KernelPower and BugCheck records; every
+                    // other ID is added as it is.
                     string source = row.Id == 41 ? "KernelPower" : row.Id == 1001 ? "BugCheck" : null;
-                    // A restart row is skipped when an event of the same source, instant and
-                    // formatted code already exists, so the same occurrence is not listed twice.
-                    if (source == null || Events.Any(delegate (TechnicianEvent e) { return e.Source == source && e.Time == row.At && e.Code == (row.Code > 0 ? "0x" + row.Code.Value.ToString("X8", Core.Inv) : ""); })) continue;
+                    // A 41 or 1001 row is skipped when an event of the same source, instant and
+                    // usable code already exists, so the same occurrence is not listed twice. A
+                    // zero code counts as no code, as HasStopCode reads it.
+                    if (source != null && Events.Any(delegate (TechnicianEvent e) { return e.Source == source && e.Time == row.At && (e.HasStopCode ? e.Code : "") == (row.Code > 0 ? "0x" + row.Code.Value.ToString("X8", Core.Inv) : ""); })) continue;
                     Events.Add(new TechnicianEvent(row, restarts.IsRange));
                 }
                 // Appended rows land at the end, so the list is sorted again to stay newest first.

@@ -64,11 +64,11 @@ namespace CrashCart.Tests
             snapshot.Restarts = RestartReview.Range(At.AddMinutes(-30), At.AddMinutes(10), (a, b) => new[] {
                 new RestartReview.Row(41, At, null, 0x9f), new RestartReview.Row(1001, At.AddMinutes(1), null, 0x9f), new RestartReview.Row(12, At.AddSeconds(-30)) });
             TechnicianHistory history = TechnicianHistory.From(snapshot);
-            Assert.Equal(new[] { "Windows stop error (1001)", "Unexpected shutdown", "Display recovery" }, history.Events.Select(e => e.Label));
-            Assert.StartsWith("3 records  ·  3/15 checks complete  ·  Limited coverage", history.Summary);
+            Assert.Equal(new[] { "Windows stop error (1001)", "Unexpected shutdown", "Windows startup (12)", "Display recovery" }, history.Events.Select(e => e.Label));
+            Assert.StartsWith("4 records  ·  3/15 checks complete  ·  Limited coverage", history.Summary);
             string[] details = history.Details(history.Events[1]).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             Assert.Equal("Full window  ·  1 KernelPower record (limited coverage)  ·  2 records with 0x0000009F", details[1]);
-            Assert.Equal("Nearest other type  ·  Windows stop error (1001), 1m 00s later. Verify the link separately.", details[2]);
+            Assert.Equal("Nearest other type  ·  Windows startup (12), 30s earlier. Verify the link separately.", details[2]);
             Assert.StartsWith("This can mark the next boot. 0x0000009F", details[3]);
             Assert.Equal("Select a record to inspect it.", history.Details(null));
         }

@@ -89,10 +89,11 @@ namespace CrashCart.Tests
             var rows = new[] {
                 new RestartReview.Row(12, Incident.AddMinutes(3)),
                 new RestartReview.Row(41, Incident.AddMinutes(3.2), null, 0x9F),
+                new RestartReview.Row(41, Incident.AddMinutes(3.3), null, 0),
                 new RestartReview.Row(6008, Incident.AddMinutes(3.5), Incident.AddMinutes(1)) };
             RestartReview review = RestartReview.Check(Incident, Incident.AddHours(2), (a, b) => rows);
             Assert.True(review.Match);
-            Snapshot primary = Window("live", Incident.AddMinutes(-30), Incident.AddMinutes(10), Source("KernelPower"));
+            Snapshot primary = Window("live", Incident.AddMinutes(-30), Incident.AddMinutes(10), Source("KernelPower", Record("unclean", Incident.AddMinutes(3.3), 310, 0)));
             string summary = Heading + "\n\nWhat happened\nMy PC restarted unexpectedly (around 18:40)\n\n" + RestartReview.Heading + "\nPrevious shutdown reported by Windows: 18:41";
             CaseHandoff handoff = CaseHandoff.Create(primary, "My PC restarted unexpectedly", Incident, null, null, summary, review);
             Assert.Equal(6, handoff.Version);
@@ -100,7 +101,9 @@ namespace CrashCart.Tests
             {
                 driver.Run(() => driver.Form.ImportEvidenceFile(Saved(handoff)));
                 Assert.Contains("Windows reported an unexpected shutdown near the time you gave.", driver.Text("findingsText"));
-                Assert.Contains("Separate check: Unclean restart (41) (1)", driver.Find<ComboBox>("timelineFilter").Items.Cast<string>());
+                // The record in both the window and the restart check is listed once, and every restart row is listed.
+                Assert.Equal(new[] { "Separate check: Unexpected shutdown reported (6008) (1)", "Unexpected shutdown (1)", "Separate check: Unclean restart (41) (1)", "Separate check: Windows startup (12) (1)" },
+                    driver.Find<ComboBox>("timelineFilter").Items.Cast<string>().Skip(1));
             }
         }
 
