@@ -6,12 +6,7 @@
  * the private constructor runs.
  */
 using System;
-using System.Management;
-using System.Windows.Forms;
 using System.Linq;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Globalization;
 
 namespace CrashCart {

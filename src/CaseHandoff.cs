@@ -105,7 +105,7 @@ sealed class CaseHandoff {
         // Set before re-serializing so the Version getter also reports 6 from now on.
         Primary.Restarts = review;
         var existing = EvidenceJson; var serializer = Serializer();
-        var payload = (System.Collections.Generic.IDictionary<string, object>)serializer.DeserializeObject(existing);
+        var payload = (IDictionary<string, object>)serializer.DeserializeObject(existing);
         payload["version"] = 6; payload["restartReview"] = RestartData(review);
         // Hashing the summary and the serialized review together binds the restart records to this
         // exact summary text.
@@ -116,8 +116,8 @@ sealed class CaseHandoff {
     /// Rebuilds restart records from the JSON and checks that the stored derived fields and the
     /// hash agree with what the rows produce.
     /// </summary>
-    static RestartReview ReadRestart(System.Collections.Generic.IDictionary<string, object> root, string summary, bool range) {
-        var raw = root["restartReview"] as System.Collections.Generic.IDictionary<string, object>;
+    static RestartReview ReadRestart(IDictionary<string, object> root, string summary, bool range) {
+        var raw = root["restartReview"] as IDictionary<string, object>;
         var error = new InvalidDataException("Restart records do not match this case. Request a fresh export.");
         // Exactly these five keys are required; extra or missing keys are rejected.
         if (raw == null || raw.Count != 5 || !new[] { "status", "through", "match", "previousShutdownUtc", "rows" }.All(raw.ContainsKey)) throw error;
@@ -127,10 +127,10 @@ sealed class CaseHandoff {
         // incidentTime. For a range it must end exactly at rangeEnd. For an incident it may span
         // at most 24 hours.
         if (rows == null || rows.Length > 50 || start >= through || (range ? through != ParseStamp(root["rangeEnd"]) : through - start > TimeSpan.FromHours(24))) throw error;
-        var parsed = new System.Collections.Generic.List<RestartReview.Row>();
+        var parsed = new List<RestartReview.Row>();
         // Allowed event ids depend on the mode; any other id rejects the whole case.
         var ids = range ? new[] { 12, 13, 6005, 6006, 6008 } : new[] { 12, 6008, 41, 1001 };
-        foreach (var value in rows) { var item = value as System.Collections.Generic.IDictionary<string, object>;
+        foreach (var value in rows) { var item = value as IDictionary<string, object>;
             if (item == null || item.Count != 4 || !new[] { "id", "at", "shutdown", "code" }.All(item.ContainsKey) || !(item["id"] is int) || !ids.Contains((int)item["id"])) throw error;
             var id = (int)item["id"]; var at = ParseStamp(item["at"]); DateTimeOffset? shutdown = item["shutdown"] == null ? (DateTimeOffset?)null : ParseStamp(item["shutdown"]); var code = item["code"];
             // Each row must fall inside the window, and only id 6008 may carry a shutdown time.
@@ -323,8 +323,8 @@ sealed class CaseHandoff {
         return result;
     }
     static CaseHandoff Decode(string json, string summary) {
-        System.Collections.Generic.IDictionary<string, object> root;
-        try { root = Serializer().DeserializeObject(json) as System.Collections.Generic.IDictionary<string, object>; }
+        IDictionary<string, object> root;
+        try { root = Serializer().DeserializeObject(json) as IDictionary<string, object>; }
         catch (ArgumentException error) { throw new InvalidDataException("The case JSON could not be read.", error); }
         catch (InvalidOperationException error) { throw new InvalidDataException("The case JSON could not be read.", error); }
         // The version must be a JSON integer; a version written as text or as a fraction is
@@ -348,7 +348,7 @@ sealed class CaseHandoff {
         if (!HashSummary(summary).Equals(root["summarySha256"])) throw new InvalidDataException("The readable summary does not match the evidence file. Ask for a fresh export.");
         var restart = version == 6 ? ReadRestart(root, summary, range) : null;
         var snapshotSchema = version >= 4 ? 2 : 1;
-        var primary = Core.DecodeSnapshotFields(root["primary"] as System.Collections.Generic.IDictionary<string, object>);
+        var primary = Core.DecodeSnapshotFields(root["primary"] as IDictionary<string, object>);
         if (primary.origin != root["origin"] as string) throw new InvalidDataException("The case and included evidence have different origin labels.");
         if (primary.schemaVersion != snapshotSchema) throw new InvalidDataException("The snapshot does not match this case version.");
         // Rebuilding through CreateRange reapplies every creation rule while the origin is still
@@ -357,7 +357,7 @@ sealed class CaseHandoff {
                 root["symptom"] as string, ParseStamp(root["rangeStart"]), ParseStamp(root["rangeEnd"]), summary, restart);
             carriedRange.Primary.origin = "imported"; return carriedRange; }
         Snapshot startupEvidence = null;
-        if (root["startupEvidence"] != null) { startupEvidence = Core.DecodeSnapshotFields(root["startupEvidence"] as System.Collections.Generic.IDictionary<string, object>);
+        if (root["startupEvidence"] != null) { startupEvidence = Core.DecodeSnapshotFields(root["startupEvidence"] as IDictionary<string, object>);
             if (startupEvidence.checks.Count != 1 || startupEvidence.checks[0].source != "KernelPower") throw new InvalidDataException("The startup window must contain only the unexpected-shutdown check."); }
         DateTimeOffset? startup = root["startupTime"] == null ? (DateTimeOffset?)null : ParseStamp(root["startupTime"]);
         var result = CaseHandoff.Create(primary, root["symptom"] as string, ParseStamp(root["incidentTime"]),

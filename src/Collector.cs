@@ -14,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
-using System.Web.Script.Serialization;
 using System.Xml;
 
 namespace CrashCart

@@ -23,8 +23,8 @@ namespace CrashCart
         /// with the first startup; Nearby is true when that shutdown lies more than 5 but at most
         /// 30 minutes from the given time.
         /// </summary>
-        internal System.DateTimeOffset? Previous;
-        internal System.DateTimeOffset? FirstBoot;
+        internal DateTimeOffset? Previous;
+        internal DateTimeOffset? FirstBoot;
         internal bool IsRange;
         internal bool Nearby;
         internal const string Heading = "Separate check for a delayed restart";
