@@ -182,11 +182,11 @@ namespace CrashCart
             var snapshot = new Snapshot { schemaVersion = 2, origin = kind == PathType.FilePath ? "imported" : "live", startUtc = Stamp(start.UtcDateTime), endUtc = Stamp(end.UtcDateTime), collectedUtc = Stamp(now) };
             bool imported = kind == PathType.FilePath;
             string systemRetention = imported ? FileScope : RetentionLimit(start.UtcDateTime);
-            string storageRetention = imported ? FileScope : RetentionLimit(start.UtcDateTime, "Application");
+            string applicationRetention = imported ? FileScope : RetentionLimit(start.UtcDateTime, "Application");
             // For an import every Source queries the same file path, and the Channel clause in
             // each filter selects its records.
             foreach (var source in Sources)
-                snapshot.checks.Add(ReadSource(imported ? path : source.Channel, kind, source, snapshot.startUtc, snapshot.endUtc, source.Channel == "Application" ? storageRetention : systemRetention, future));
+                snapshot.checks.Add(ReadSource(imported ? path : source.Channel, kind, source, snapshot.startUtc, snapshot.endUtc, source.Channel == "Application" ? applicationRetention : systemRetention, future));
             // Dump dates come only from the local Windows folder, so an import always reports them
             // unavailable.
             snapshot.checks.Add(imported ? new Check { source = "DumpMetadata", status = "unavailable", detail = FileDumpLimit } : ReadDumps(start.UtcDateTime, end.UtcDateTime, future));
@@ -311,17 +311,17 @@ namespace CrashCart
                                 if (clock.Elapsed >= Budget) throw new TimeoutException();
                                 break;
                             }
-                            DateTime? time_created = record.TimeCreated;
-                            long? record_id = record.RecordId;
+                            DateTime? timeCreated = record.TimeCreated;
+                            long? recordId = record.RecordId;
                             // Records without a time or without a non-negative record ID are
                             // skipped and noted once; they do not count towards the 50-event
                             // limit.
-                            if (!time_created.HasValue || !record_id.HasValue || record_id.Value < 0)
+                            if (!timeCreated.HasValue || !recordId.HasValue || recordId.Value < 0)
                             {
                                 AddOnce(notes, "Undated or unidentified records were omitted.");
                                 continue;
                             }
-                            string stamp = Stamp(time_created.Value);
+                            string stamp = Stamp(timeCreated.Value);
                             // The window is checked again on the formatted stamps, and records
                             // outside it are dropped without a note.
                             if (string.CompareOrdinal(stamp, start) < 0 || string.CompareOrdinal(stamp, end) > 0) continue;
@@ -337,7 +337,7 @@ namespace CrashCart
                                         : "The 50-record WHEA limit omitted corrected events.");
                                 break;
                             }
-                            var item = new Observation { type = spec.EventType(record.Id), timeUtc = stamp, @ref = record_id };
+                            var item = new Observation { type = spec.EventType(record.Id), timeUtc = stamp, @ref = recordId };
                             if (classify != null) classify(item, record.GetPropertyValues(classified));
                             check.events.Add(item);
                             if (code != null)

@@ -246,8 +246,8 @@ namespace CrashCart
             // shows as "1.5 GiB"; 512 MiB stays "512 MiB".
             if (total >= (1UL << 30))
             {
-                var mebibytes = ((decimal)total) / (1L << 30);
-                return mebibytes.ToString("0.##", CultureInfo.CurrentCulture) + " GiB";
+                var gibibytes = ((decimal)total) / (1L << 30);
+                return gibibytes.ToString("0.##", CultureInfo.CurrentCulture) + " GiB";
             }
             return (total >> 20) + " MiB";
         }

@@ -770,8 +770,8 @@ namespace CrashCart
                     if (primary.Events.Count > 0)
                     {
                         assessment.summary = primary.Summary + ". Records may describe different incidents. The cause remains unresolved.";
-                        string range = IncidentGuide.PriorityAction(Rules.Normalize(result));
-                        assessment.nextStep = (range ?? assessment.nextStep) + " Confirm when the problem occurred. Compare nearby records before linking any event to the symptom.";
+                        string priorityAction = IncidentGuide.PriorityAction(Rules.Normalize(result));
+                        assessment.nextStep = (priorityAction ?? assessment.nextStep) + " Confirm when the problem occurred. Compare nearby records before linking any event to the symptom.";
                     }
                 }
                 if (incoming != null)
@@ -912,9 +912,9 @@ namespace CrashCart
                 // Keep a custom window as a selected range even if the end is today near now.
                 await ReadWindow(file, start, end, null, null); return;
             }
-            DateTimeOffset s2, e2, incident;
-            if (!TryWindow(out s2, out e2, out incident)) return;
-            await ReadWindow(file, s2, e2, incident, null);
+            DateTimeOffset windowStart, windowEnd, incident;
+            if (!TryWindow(out windowStart, out windowEnd, out incident)) return;
+            await ReadWindow(file, windowStart, windowEnd, incident, null);
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace CrashCart
             // Both times need 32 bytes, and BitConverter reads in machine byte order, so
             // big-endian machines are refused rather than misread.
             if (bytes == null || bytes.Length < 32 || !BitConverter.IsLittleEndian) return null;
-            try { DateTime raw = ReadTime(bytes, 0), local = ReadTime(bytes, 16); var at = new DateTimeOffset(local, TimeSpan.Zero); return TimeZoneInfo.ConvertTime(at, zone).DateTime == raw ? at : (DateTimeOffset?)null; }
+            try { DateTime local = ReadTime(bytes, 0), utc = ReadTime(bytes, 16); var at = new DateTimeOffset(utc, TimeSpan.Zero); return TimeZoneInfo.ConvertTime(at, zone).DateTime == local ? at : (DateTimeOffset?)null; }
             catch (ArgumentException) { return null; }
         }
         private static string Display(DateTimeOffset value)
@@ -236,30 +236,30 @@ namespace CrashCart
                 string text = (nearby ? "Closest recorded stop for the first startup: " : "No restart near this time. Windows reported a separate stop at ") + Display(earlier) + ", about " + offset + " Startup: " + Display(first) + ". " + (nearby ? "If that is when the PC stopped, check again using that time." : minutes < 0 ? "This appears to be an earlier stop." : "This appears to be a later stop.");
                 return new RestartReview(end, text, explained: null) { Previous = earlier, FirstBoot = first, Nearby = nearby };
             }
-            var text2 = new StringBuilder("Windows reported an unexpected shutdown near the time you gave. Later records may describe the same incident.");
-            text2.AppendLine().Append("Previous shutdown reported by Windows: ").AppendLine(Display(earlier));
-            text2.Append("Startup (event 12): ").AppendLine(Display(first));
-            text2.Append("Shutdown report (event 6008): ").AppendLine(Display(shutdown.At));
+            var report = new StringBuilder("Windows reported an unexpected shutdown near the time you gave. Later records may describe the same incident.");
+            report.AppendLine().Append("Previous shutdown reported by Windows: ").AppendLine(Display(earlier));
+            report.Append("Startup (event 12): ").AppendLine(Display(first));
+            report.Append("Shutdown report (event 6008): ").AppendLine(Display(shutdown.At));
             var later = related.Where(r => r.Id == 41 || r.Id == 1001).OrderBy(r => r.At).ToList();
             // Keeps the earliest row for each distinct positive stop code.
             var representatives = later.Where(r => r.Code.HasValue && r.Code > 0).GroupBy(r => r.Code.Value).Select(g => g.First()).ToList();
             // Distinct codes are listed first, then other restart and stop rows in time order, up
             // to four in total, and the result is shown chronologically. Example: codes A, A, B,
             // none gives first A, first B, second A and the uncoded row.
-            foreach (var row in representatives.Concat(later.Where(r => !representatives.Contains(r))).Take(4).OrderBy(r => r.At)) text2.Append(row.Id == 41 ? "Unclean restart (41): " : "Windows stop error (1001): ").Append(Display(row.At)).AppendLine(row.Code.HasValue && row.Code > 0 ? "   0x" + row.Code.Value.ToString("X8", CultureInfo.InvariantCulture) : "");
-            if (later.Count > 4) text2.AppendLine("Only four nearby restart and stop records are shown. Different stop codes take priority.");
-            if (representatives.Count > 4) text2.AppendLine("Additional stop codes are omitted. Check the startup period in Custom time range.");
+            foreach (var row in representatives.Concat(later.Where(r => !representatives.Contains(r))).Take(4).OrderBy(r => r.At)) report.Append(row.Id == 41 ? "Unclean restart (41): " : "Windows stop error (1001): ").Append(Display(row.At)).AppendLine(row.Code.HasValue && row.Code > 0 ? "   0x" + row.Code.Value.ToString("X8", CultureInfo.InvariantCulture) : "");
+            if (later.Count > 4) report.AppendLine("Only four nearby restart and stop records are shown. Different stop codes take priority.");
+            if (representatives.Count > 4) report.AppendLine("Additional stop codes are omitted. Check the startup period in Custom time range.");
             long? explained = null;
             // A guide is added only for a single distinct code with non-blank text; that code goes
             // into Codes so EvidenceText skips it.
-            if (representatives.Count > 1) text2.AppendLine("The stop codes differ. Keep the records separate.");
+            if (representatives.Count > 1) report.AppendLine("The stop codes differ. Keep the records separate.");
             else if (representatives.Count == 1)
             {
                 long code = representatives[0].Code.Value; string guide = StopCodeGuide.Explain(code);
-                if (!string.IsNullOrWhiteSpace(guide)) { text2.AppendLine(guide); explained = code; }
+                if (!string.IsNullOrWhiteSpace(guide)) { report.AppendLine(guide); explained = code; }
             }
-            text2.Append("The shutdown record cannot establish why the PC stopped responding.");
-            return new RestartReview(end, text2.ToString(), match: true, explained: explained) { Previous = earlier, FirstBoot = first };
+            report.Append("The shutdown record cannot establish why the PC stopped responding.");
+            return new RestartReview(end, report.ToString(), match: true, explained: explained) { Previous = earlier, FirstBoot = first };
         }
         internal string EvidenceText()
         {

@@ -181,8 +181,8 @@ namespace CrashCart
             {
                 // Matches the code across all sources, so a stop record and a shutdown sharing a
                 // code are counted together.
-                int count_codes = Events.Count(delegate(TechnicianEvent e) { return e.Code == item.Code; });
-                count += string.Format(Core.Inv, "  ·  {0} record{1} with {2}", count_codes, count_codes == 1 ? "" : "s", item.Code);
+                int codeCount = Events.Count(delegate(TechnicianEvent e) { return e.Code == item.Code; });
+                count += string.Format(Core.Inv, "  ·  {0} record{1} with {2}", codeCount, codeCount == 1 ? "" : "s", item.Code);
             }
             // When coverage holds a single entry, as the startup history leaves it, the
             // nearest-record search is replaced by a note.
@@ -218,11 +218,11 @@ namespace CrashCart
                 nearest = other; gap = distance;
             }
             if (nearest == null) return "No other record type shown within 10 minutes.";
-            string gap_label = gap == TimeSpan.Zero ? "same timestamp" : Interval(gap) + (nearest.Time < item.Time ? " earlier" : " later");
+            string gapLabel = gap == TimeSpan.Zero ? "same timestamp" : Interval(gap) + (nearest.Time < item.Time ? " earlier" : " later");
             // Two differing usable codes argue against a link; in every other case the link is
             // left to be checked.
             string verify = nearest.HasStopCode && item.HasStopCode && nearest.Code != item.Code ? "Codes differ. Keep separate." : "Verify the link separately.";
-            return "Nearest other type  ·  " + nearest.Label + ", " + gap_label + ". " + verify;
+            return "Nearest other type  ·  " + nearest.Label + ", " + gapLabel + ". " + verify;
         }
     }
 

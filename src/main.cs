@@ -129,12 +129,12 @@ internal sealed class ReviewRangePicker : UserControl {
   if(start>now||end>now)return "Choose dates and times at or before now.";
   // The displayed minute is truncated; treat a recent end as "now" throughout the
   // current minute (retaining its fold) and include earlier selected minutes fully.
-  var last2=now-end<TimeSpan.FromMinutes(1)?now.ToOffset(end.Offset):end.AddTicks(599999999);
+  var through=now-end<TimeSpan.FromMinutes(1)?now.ToOffset(end.Offset):end.AddTicks(599999999);
   // Example: with end 10:15 and now 10:15:30, last is 10:15:30; with now 11:00, last is
   // 10:15:59.9999999. If start and end are both 10:15 and now is exactly 10:15:00, last equals
   // start and the range is rejected.
-  if(last2<=start)return "This minute just started. Wait a moment or choose an earlier start.";
-  first=start;last=last2;return null;
+  if(through<=start)return "This minute just started. Wait a moment or choose an earlier start.";
+  first=start;last=through;return null;
  }
  public override Size GetPreferredSize(Size proposedSize){
   if(!ready)return base.GetPreferredSize(proposedSize);
