@@ -62,7 +62,7 @@ sealed class CaseHandoff {
     /// schema 2.
     /// </summary>
     internal int Version { get { if (Restarts != null) return 6; if (Primary.schemaVersion == 2) return IsRange ? 5 : 4;
-            if (!IsRange) return Symptom == "I saw a blue screen" ? 2 : 1; return 3; } }
+            if (!IsRange) return Symptom == BlueScreenReview.Symptom ? 2 : 1; return 3; } }
     internal BlueScreenReview BlueScreen { get; private set; }
     CaseHandoff() { }
     /// <summary>
@@ -100,7 +100,7 @@ sealed class CaseHandoff {
     void IncludeRestart(RestartReview review) {
         if (review == null || Primary.schemaVersion == 1) return;
         if (IsDemo || Startup.HasValue || IsRange != review.IsRange || Primary.schemaVersion != 2 ||
-                !Summary.Contains(IsRange ? "Startups and shutdowns" : "Separate check for a delayed restart"))
+                !Summary.Contains(IsRange ? "Startups and shutdowns" : RestartReview.Heading))
             throw new InvalidDataException("The restart check does not belong to this case.");
         // Set before re-serializing so the Version getter also reports 6 from now on.
         Primary.Restarts = review;
@@ -165,8 +165,8 @@ sealed class CaseHandoff {
     static void CheckSymptom(string symptom, bool demo, int schema) {
         // Schema-2 snapshots also accept the app-freeze symptom. Demo cases accept one extra
         // sentence-style symptom.
-        if (schema == 2 && symptom == "An app froze or closed") return;
-        if (symptom != "I saw a blue screen" && symptom != "My screen went black" && symptom != "My PC restarted unexpectedly" && symptom != "My PC froze" &&
+        if (schema == 2 && symptom == IncidentGuide.ApplicationSymptom) return;
+        if (symptom != BlueScreenReview.Symptom && symptom != "My screen went black" && symptom != "My PC restarted unexpectedly" && symptom != "My PC froze" &&
                 (!demo || symptom != "The screen went black. The owner held the power button to restart.")) throw new InvalidDataException("The case has an unrecognized symptom."); }
     static void CheckSummary(string summary, string heading) {
         // Length is checked in characters and in UTF-8 bytes against the same 131,072 limit. After
@@ -233,7 +233,7 @@ sealed class CaseHandoff {
         var detail = summary.Replace("\r\n", "\n").Substring(heading.Length);
         var semantic = detail.StartsWith("\n\nWhat happened\n", StringComparison.Ordinal) ||
             detail.StartsWith("\n\nWhat you reported\n", StringComparison.Ordinal);
-        var crash = symptom == "I saw a blue screen";
+        var crash = symptom == BlueScreenReview.Symptom;
         // The section check applies to schema-2 snapshots, to blue screens, and to any summary
         // that already uses a section heading. Blue screens must open with "What you reported",
         // others with "What happened", followed by the symptom and " (".
@@ -247,7 +247,7 @@ sealed class CaseHandoff {
         // minutes after it. The startup window uses 5 and 5.
         var result = new CaseHandoff { Primary = CheckedWindow(primary, incident, 30, 10), Symptom = symptom,
             Incident = incident, Startup = startup, Summary = summary, IsDemo = demo };
-        if (symptom == "I saw a blue screen") result.BlueScreen = BlueScreenReview.From(result.Primary, incident);
+        if (symptom == BlueScreenReview.Symptom) result.BlueScreen = BlueScreenReview.From(result.Primary, incident);
         if (startup.HasValue) { result.StartupEvidence = CheckedWindow(startupEvidence, startup.Value, 5, 5);
             // Only KernelPower checks survive in the startup window; Decode requires exactly one
             // such check on import.
@@ -343,7 +343,7 @@ sealed class CaseHandoff {
         if (version == 6) fields = fields.Concat(new[] { "restartReview", "restartSha256" }).ToArray();
         if (root.Count != fields.Length || !fields.All(root.ContainsKey)) throw new InvalidDataException("The case fields do not match its version. Ask for a fresh case ZIP.");
         // Versions 1 and 2 differ only by the blue-screen symptom, so a mismatch is rejected.
-        if (version <= 2 && (version == 2) != ((root["symptom"] as string) == "I saw a blue screen")) throw new InvalidDataException("The case version and reported problem disagree. Ask for a fresh case ZIP.");
+        if (version <= 2 && (version == 2) != ((root["symptom"] as string) == BlueScreenReview.Symptom)) throw new InvalidDataException("The case version and reported problem disagree. Ask for a fresh case ZIP.");
         // The summary hash is checked before any evidence is decoded.
         if (!HashSummary(summary).Equals(root["summarySha256"])) throw new InvalidDataException("The readable summary does not match the evidence file. Ask for a fresh export.");
         var restart = version == 6 ? ReadRestart(root, summary, range) : null;

@@ -333,8 +333,8 @@ namespace CrashCart
                                 // fatal sentence, and any other value gives the corrected one.
                                 notes.Add(spec.Name != "WHEA" ? "Only the first 50 matches in reverse log order were included."
                                     : HardwareGuide.Priority(spec.EventType(record.Id)) == 3
-                                        ? "The 50-record WHEA limit omitted fatal events."
-                                        : "The 50-record WHEA limit omitted corrected events.");
+                                        ? HardwareGuide.FewerFatal
+                                        : HardwareGuide.FewerCorrected);
                                 break;
                             }
                             var item = new Observation { type = spec.EventType(record.Id), timeUtc = stamp, @ref = recordId };
@@ -542,7 +542,7 @@ namespace CrashCart
             if (start >= end) throw new ArgumentException("The review window must have an increasing start and end.");
             DateTime now = DateTime.UtcNow;
             var snapshot = new Snapshot { schemaVersion = 2, origin = "imported", startUtc = Stamp(start.UtcDateTime), endUtc = Stamp(end.UtcDateTime), collectedUtc = Stamp(now) };
-            string note = FileScope + (end.UtcDateTime > now ? " Part of the requested interval is in the future." : "");
+            string note = FileScope + (end.UtcDateTime > now ? " " + FutureLimit : "");
             foreach (var source in Sources) snapshot.checks.Add(new Check { source = source.Name, status = "partial", detail = note });
             snapshot.checks.Add(new Check { source = "DumpMetadata", status = "unavailable", detail = FileDumpLimit });
             // DTDs are refused and no resolver is set, so no external content is fetched; the

@@ -102,7 +102,7 @@ namespace CrashCart
             // A top-level array or scalar gives a null root. DecodeSnapshotFields then rejects it
             // through the version check.
             IDictionary<string, object> root = serializer.DeserializeObject(json) as IDictionary<string, object>;
-            if (root != null && "CrashCart.HomeCase".Equals(Field(root, "format")))
+            if (root != null && CaseHandoff.Format.Equals(Field(root, "format")))
                 throw new InvalidDataException("Open the original Home case ZIP so Desktop can show both the evidence and the owner's summary.");
             return DecodeSnapshotFields(root);
         }

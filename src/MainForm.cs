@@ -611,7 +611,7 @@ namespace CrashCart
                 if (!rangeCase) Line("Owner-reported symptom time: " + incidentDescription, Font, Ink);
                 if (homeCase.Restarts != null)
                     Line(homeCase.Restarts.EvidenceText(), Font, Teal);
-                else if (homeCase.Summary.Contains("Separate check for a delayed restart"))
+                else if (homeCase.Summary.Contains(RestartReview.Heading))
                     Line("See Owner summary for Home's separate restart check. It is outside this assessment and timeline.", boldFont, Teal);
                 if (homeCase.Startup.HasValue)
                     Line("Owner-reported startup: " + OwnerStamp(homeCase.Startup.Value), Font, Ink);

@@ -125,10 +125,10 @@ namespace CrashCart {
         /// carried into the normalized detail, and any other text is dropped.
         /// </summary>
         private static readonly string[] LogNotes = new string[] {
-            "Conflicting WHEA event IDs for the same time and record number were omitted.",
-            "The 50-record WHEA limit omitted corrected events.",
-            "The 50-record WHEA limit omitted fatal events.",
-            "The 50-record WHEA limit omitted events with unknown severity.",
+            HardwareGuide.Conflict,
+            HardwareGuide.FewerCorrected,
+            HardwareGuide.FewerFatal,
+            HardwareGuide.FewerUnknown,
             "No dated oldest System record was available to verify retention.",
             "The requested start precedes the oldest retained System record.",
             "System log retention could not be verified.",
