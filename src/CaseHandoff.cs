@@ -77,7 +77,7 @@ sealed class CaseHandoff {
         var warning = Regex.IsMatch(Summary, @"\b(replace|swap|buy|purchase)\b[^.\r\n]{0,70}\b(ram|modules?|drives?|cpu|gpu|ssd|motherboard|battery|power supply)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         foreach (Match match in Regex.Matches(Summary, @"\b0x[0-9a-f]{1,8}\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) {
             var value = Convert.ToInt64(match.Value.Substring(2), 16);
-            if (value > 0 && !known.Contains((long?)value)) warning = true; }
+            if (value > 0 && !known.Contains(value)) warning = true; }
         return warning ? "Warning: owner summary disagrees with records or suggests a parts replacement. Verify against original evidence before acting." + Environment.NewLine : ""; } }
     /// <summary>
     /// Restart records live on the primary snapshot, so they travel with it.
@@ -104,8 +104,8 @@ sealed class CaseHandoff {
             throw new InvalidDataException("The restart check does not belong to this case.");
         // Set before re-serializing so the Version getter also reports 6 from now on.
         Primary.Restarts = review;
-        var existing = EvidenceJson; var serializer = Serializer();
-        var payload = (IDictionary<string, object>)serializer.DeserializeObject(existing);
+        var serializer = Serializer();
+        var payload = (IDictionary<string, object>)serializer.DeserializeObject(EvidenceJson);
         payload["version"] = 6; payload["restartReview"] = RestartData(review);
         // Hashing the summary and the serialized review together binds the restart records to this
         // exact summary text.

@@ -500,10 +500,9 @@ namespace CrashCart
                 }
             // A future end makes the dump result partial even when both locations were read.
             if (future) { notes.Add(FutureLimit); failure = failure ?? "partial"; }
-            Check source = check;
-            if (failure != null) source.status = found || check.events.Count > 0 ? "partial" : failure;
-            else if (!found) source.status = "unavailable";
-            else source.status = check.events.Count == 0 ? "empty" : "ok";
+            if (failure != null) check.status = found || check.events.Count > 0 ? "partial" : failure;
+            else if (!found) check.status = "unavailable";
+            else check.status = check.events.Count == 0 ? "empty" : "ok";
             check.detail = string.Join(" ", notes);
             return check;
         }

@@ -204,8 +204,7 @@ namespace CrashCart
 
         internal static bool IsFileInUse(Exception error)
         {
-            IOException io = error as IOException;
-            if (io == null) return false;
+            if (!(error is IOException)) return false;
             // The low 16 bits hold the Win32 error code. Codes 32 and 33 are the sharing and lock
             // violations.
             int code = error.HResult & 0xffff;

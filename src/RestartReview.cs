@@ -71,7 +71,7 @@ namespace CrashCart
         /// </summary>
         private static DateTime ReadTime(byte[] b, int i)
         {
-            var t = new DateTime((int)BitConverter.ToUInt16(b, i), (int)BitConverter.ToUInt16(b, i + 2), (int)BitConverter.ToUInt16(b, i + 6), (int)BitConverter.ToUInt16(b, i + 8), (int)BitConverter.ToUInt16(b, i + 10), (int)BitConverter.ToUInt16(b, i + 12), (int)BitConverter.ToUInt16(b, i + 14));
+            var t = new DateTime(BitConverter.ToUInt16(b, i), BitConverter.ToUInt16(b, i + 2), BitConverter.ToUInt16(b, i + 6), BitConverter.ToUInt16(b, i + 8), BitConverter.ToUInt16(b, i + 10), BitConverter.ToUInt16(b, i + 12), BitConverter.ToUInt16(b, i + 14));
             if ((int)t.DayOfWeek != BitConverter.ToUInt16(b, i + 4)) throw new ArgumentException();
             return t;
         }

@@ -56,9 +56,8 @@ namespace CrashCart
             // across sources compare the same instant.
             Time = DateTimeOffset.Parse(row.timeUtc, Core.Inv, System.Globalization.DateTimeStyles.AdjustToUniversal);
             Source = source; Type = row.type; rawCode = row.code;
-            Evidence evidence = new Evidence(); evidence.code = row.code;
             // Dump timestamps never show a record number, even when the observation carries one.
-            Code = evidence.DisplayStopCode ?? ""; Record = row.@ref.HasValue && source != "DumpMetadata" ? row.@ref.Value.ToString(Core.Inv) : "";
+            Code = new Evidence { code = row.code }.DisplayStopCode ?? ""; Record = row.@ref.HasValue && source != "DumpMetadata" ? row.@ref.Value.ToString(Core.Inv) : "";
             switch (source)
             {
                 case "BugCheck": Label = "Stop error"; break;
