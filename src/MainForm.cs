@@ -77,7 +77,7 @@ namespace CrashCart
         /// </summary>
         bool busy, updating, dirty;
         readonly TabPage searchTab = Page("Find incidents");
-        readonly TabPage findings = Page("Findings");
+        readonly TabPage findingsTab = Page("Findings");
         readonly TabPage timelineTab = Page("Timeline");
         readonly TabPage machineTab = Page("This PC");
         readonly TechnicianMachine machine = new TechnicianMachine();
@@ -196,7 +196,7 @@ namespace CrashCart
             BuildInvestigation();
             // homeCaseTab is deliberately not added here. SetCase adds it only for imported Home
             // cases, and ResetCase removes it again.
-            workspaceTabs.TabPages.AddRange(new[] { searchTab, findings, timelineTab, coverageTab, reportTab, machineTab });
+            workspaceTabs.TabPages.AddRange(new[] { searchTab, findingsTab, timelineTab, coverageTab, reportTab, machineTab });
             homeCaseTab.Name = "homeCaseTab";
             var homeTabs = new TabControl { Dock = DockStyle.Fill };
             var homeSummaryTab = Page("Owner summary (unverified)"); homeSummaryTab.Controls.Add(homeSummaryText);
@@ -207,7 +207,7 @@ namespace CrashCart
             findingsText.DetectUrls = false; findingsText.BorderStyle = BorderStyle.None;
             findingsText.BackColor = Color.White; findingsText.ForeColor = Ink;
             findingsText.AccessibleName = "Findings, evidence and next checks";
-            findings.Controls.Add(findingsText); BuildCoverage(coverageTab); BuildReport(reportTab);
+            findingsTab.Controls.Add(findingsText); BuildCoverage(coverageTab); BuildReport(reportTab);
             panes.Controls.Add(workspaceTabs, 1, 0);
             statusLabel.Name = "statusLabel"; statusLabel.Padding = new Padding(18, 0, 10, 0);
             statusLabel.Dock = DockStyle.Fill; statusLabel.TextAlign = ContentAlignment.MiddleLeft;
@@ -833,7 +833,7 @@ namespace CrashCart
                 // The case counts as unsaved only when it is not a Home case or the demo and the
                 // technician had typed a symptom, because that text exists nowhere but the report.
                 ShowFindings(); dirty = incoming == null && mode != "Demo" && !string.IsNullOrWhiteSpace(owner);
-                workspaceTabs.SelectedTab = incoming == null ? findings : homeCaseTab;
+                workspaceTabs.SelectedTab = incoming == null ? findingsTab : homeCaseTab;
                 statusLabel.Text = "Review Findings and Coverage, then enter your interpretation and next check under Customer report.";
             }
             finally { updating = false; RefreshActions(); }
