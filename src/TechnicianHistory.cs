@@ -134,11 +134,12 @@ namespace CrashCart
                     // Event IDs 41 and 1001 can repeat KernelPower and BugCheck records; every
                     // other ID is added as it is.
                     string source = row.Id == 41 ? "KernelPower" : row.Id == 1001 ? "BugCheck" : null;
+                    TechnicianEvent restart = new TechnicianEvent(row, restarts.IsRange);
                     // A 41 or 1001 row is skipped when an event of the same source, instant and
-                    // usable code already exists, so the same occurrence is not listed twice. A
-                    // zero code counts as no code, as HasStopCode reads it.
-                    if (source != null && Events.Any(delegate (TechnicianEvent e) { return e.Source == source && e.Time == row.At && (e.HasStopCode ? e.Code : "") == (row.Code > 0 ? "0x" + row.Code.Value.ToString("X8", Core.Inv) : ""); })) continue;
-                    Events.Add(new TechnicianEvent(row, restarts.IsRange));
+                    // usable code already exists, so the same occurrence is not listed twice. The
+                    // row's Code is empty for a zero code, as HasStopCode reads it.
+                    if (source != null && Events.Any(delegate (TechnicianEvent e) { return e.Source == source && e.Time == restart.Time && (e.HasStopCode ? e.Code : "") == restart.Code; })) continue;
+                    Events.Add(restart);
                 }
                 // Appended rows land at the end, so the list is sorted again to stay newest first.
                 Events = Events.OrderByDescending(delegate (TechnicianEvent e) { return e.Time; }).ToList();
